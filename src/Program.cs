@@ -106,7 +106,7 @@ namespace Peig
                     send = "start";
                 }
                 //starten oder uri und läuft nicht
-                else if (((send == "start" || send == "autorun") || uri) && !run)
+                else if (((send == "start" || send == "autorun" || send == "hidden") || uri) && !run)
                 {
                     // After launching, send is only kept for a URI or start; autorun and hidden
                     // are cleared here, because they are passed as flags on the command line

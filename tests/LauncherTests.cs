@@ -93,6 +93,16 @@ namespace Peig.Tests
         }
 
         [Fact]
+        public void HiddenLaunchesWithItsFlagOrIsSentToARunningClient()
+        {
+            Run("hidden");
+            WaitFor(() => File.Exists(pipe));
+            Run("hidden");
+            Run("stop");
+            Assert.Equal(new[] { Launch + " --hidden=yes", "hidden", "stop" }, Lines());
+        }
+
+        [Fact]
         public void EchoIsSentToARunningClient()
         {
             Run("start");
