@@ -51,8 +51,11 @@ namespace Peig.Tests
         public void Dispose()
         {
             Run("stop");
-            Directory.Delete(dataHome + "\\PEIG", true);
-            Directory.Delete(dataHome, true);
+            // The launcher's folders stand beside dataHome, named with \PEIG, \PEIG\data and \PEIG\log.
+            foreach (String dir in Directory.GetDirectories(Path.GetDirectoryName(dataHome), Path.GetFileName(dataHome) + "*"))
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
