@@ -13,7 +13,7 @@ namespace PeigStandIn
     {
         static void Main(string[] args)
         {
-            String logDir = args.FirstOrDefault(a => a.StartsWith("--logdir="))?.Substring(9) ?? ".";
+            String logDir = args.First(a => a.StartsWith("--logdir=")).Substring(9);
             String log = Path.Combine(logDir, "peig.txt");
             File.AppendAllText(log, String.Join(" ", args) + "\n");
             using NamedPipeServerStream server = new NamedPipeServerStream("PEIG_" + Environment.UserName);
