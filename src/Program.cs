@@ -20,7 +20,7 @@ namespace Peig
         static void Main(string[] args)
         {
             dataPath = Environment.SpecialFolder.LocalApplicationData;
-            myPath = ".\\";
+            myPath = AppDomain.CurrentDomain.BaseDirectory;
             rootDataDir = Environment.GetFolderPath(dataPath) + "\\PEIG";
             dataDir = rootDataDir + "\\data";
             logDir = rootDataDir + "\\log";
@@ -37,10 +37,10 @@ namespace Peig
             try
             {
                 var names = Directory.GetFiles(@"\\.\pipe\");
-                // The client counts as running if any pipe name under \\.\pipe\ contains userName;
+                // The client counts as running if any pipe name under \\.\pipe\ ends with userName;
                 // that name is unique per Windows user, so each user's instance is detected
                 // separately.
-                if (names == null || names.FirstOrDefault(x => x.Contains(userName)) == null)
+                if (names == null || names.FirstOrDefault(x => x.EndsWith(userName)) == null)
                 {
                     Log("PEIG is not running.");
                     run = false;
@@ -90,10 +90,10 @@ namespace Peig
                 }
             }
 
-            //falls stop gesendet wurde und PEIG nicht läuft
-            if (send == "stop" && !run)
+            //falls stop oder echo gesendet wurde und PEIG nicht läuft
+            if ((send == "stop" || send == "echo") && !run)
             {
-                Log("Stop received, but not running. Closing...");
+                Log("Stop or echo received, but not running. Closing...");
                 return;
             }
             //soll nicht gestoppt oder geechoed werden
@@ -114,8 +114,8 @@ namespace Peig
                     Log("Starting PEIG ...");
                     //PEIG starten
                     String exec = myPath + "opt\\jre\\bin\\javaw.exe";
-                    // Paths are relative to the working directory, since myPath is ".\\"; data and
-                    // log folders are under the user's LocalApplicationData\PEIG.
+                    // Paths are relative to the launcher's own folder, myPath; data and log folders
+                    // are under the user's LocalApplicationData\PEIG.
                     String args2 = "-Djavax.net.ssl.trustStoreType=WINDOWS-ROOT -Xss4m -Xmx1g -jar \"" + myPath + "lib\\peig.jar\" --datadir=\"" + dataDir + "\" --logdir=\"" + logDir + "\"";
                     if (send.Equals("web"))
                     {
@@ -168,9 +168,9 @@ namespace Peig
                 Log(result);
                 pipeClient.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Log(ex.StackTrace);
             }
         }
 

@@ -7,14 +7,15 @@ using Xunit;
 
 namespace Peig.Tests
 {
-    // Runs the built launcher from stubs/ with a fresh data folder and reads what the client
-    // stand-in wrote. All runs share the pipe "PEIG_" + user name, so the tests run one after
-    // another, and each stops its client.
+    // Runs the launcher installed in stubs/, from stubs/ unless a test says otherwise, with a fresh
+    // data folder and reads what the client stand-in wrote. All runs share the pipe "PEIG_" + user
+    // name, so the tests run one after another, and each stops its client.
     public class LauncherTests : IDisposable
     {
         static readonly String root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
         static readonly String pipe = "/tmp/CoreFxPipe_PEIG_" + Environment.UserName;
         readonly String dataHome = Directory.CreateTempSubdirectory().FullName;
+        String workingFolder = Path.Combine(root, "stubs");
 
         String Launch => $"--datadir={dataHome}\\PEIG\\data --logdir={dataHome}\\PEIG\\log";
 
@@ -26,8 +27,8 @@ namespace Peig.Tests
 
         void Run(params String[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.Combine(root, "stubs") };
-            start.ArgumentList.Add(Path.Combine(root, "src/bin/Debug/net10.0/Peig.dll"));
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = workingFolder };
+            start.ArgumentList.Add(Path.Combine(root, "stubs/Peig.dll"));
             args.ToList().ForEach(start.ArgumentList.Add);
             start.Environment["XDG_DATA_HOME"] = dataHome;
             using Process launcher = Process.Start(start);
@@ -80,6 +81,9 @@ namespace Peig.Tests
         [Fact]
         public void UriIsSentWithoutItsPrefixAfterLaunchingTheClient()
         {
+            // A protocol handler starts in its caller's folder, which here holds only the pipe namespace.
+            workingFolder = dataHome;
+            Directory.CreateSymbolicLink(Path.Combine(dataHome, "\\\\.\\pipe\\"), "/tmp");
             Run("--uri=telrenor://open?id=1");
             Run("https://example.org/a");
             Assert.Equal(new[] { Launch, "telrenor://open?id=1", "https://example.org/a" }, Lines());
@@ -106,8 +110,10 @@ namespace Peig.Tests
         }
 
         [Fact]
-        public void EchoIsSentToARunningClient()
+        public void EchoIsSentToARunningClientAndReturnsWhenNoneRuns()
         {
+            Run("echo");
+            Assert.Empty(Lines());
             Run("start");
             Run("echo");
             Assert.Equal(new[] { Launch, "start", "echo" }, Lines());
