@@ -7,7 +7,7 @@ namespace Peig
 {
     class Program
     {
-        public static readonly String userName = "PEIG_" + Environment.UserName;
+        public static readonly String pipeName = "PEIG_" + Environment.UserName;
         public static Boolean DEBUG = false;
         public static Boolean TS = false;
 
@@ -37,10 +37,10 @@ namespace Peig
             try
             {
                 var names = Directory.GetFiles(@"\\.\pipe\");
-                // The client counts as running if any pipe name under \\.\pipe\ ends with userName;
+                // The client counts as running if any pipe name under \\.\pipe\ ends with pipeName;
                 // that name is unique per Windows user, so each user's instance is detected
                 // separately.
-                if (names == null || names.FirstOrDefault(x => x.EndsWith(userName)) == null)
+                if (names == null || names.FirstOrDefault(x => x.EndsWith(pipeName)) == null)
                 {
                     Log("PEIG is not running.");
                     run = false;
@@ -153,7 +153,7 @@ namespace Peig
             //Servercommand an laufenden PEIG schicken
             try
             {
-                NamedPipeClientStream pipeClient = new NamedPipeClientStream(userName);
+                NamedPipeClientStream pipeClient = new NamedPipeClientStream(pipeName);
                 // Connect() without a timeout blocks until a server with this name accepts the
                 // connection.
                 pipeClient.Connect();
